@@ -23,9 +23,9 @@ namespace Zenlerel.Alrorix.Data.Sqlite.Data
         public SqliteDataCommand()
         {
             var assyFolder = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            // The database file sits beside the executing assembly, joined with a backslash as the
-            // separator, so its location follows wherever the library is deployed.
-            var connectionString = "Data Source=" + assyFolder + "\\" + DatabaseNames.Main;
+            // The database file sits beside the executing assembly, so its location follows
+            // wherever the library is deployed.
+            var connectionString = "Data Source=" + System.IO.Path.Combine(assyFolder, DatabaseNames.Main);
             log.Debug($"Creating connection to SQLite database [{connectionString}]");
             this.dbConnection = new SqliteConnection(connectionString);
 
@@ -277,7 +277,7 @@ namespace Zenlerel.Alrorix.Data.Sqlite.Data
         /// Passes straight through to the parameterised query and returns its list. The parameters
         /// argument is optional.
         /// </summary>
-        public async Task<List<TInstance>> Get<TInstance>(string sql, object? parameters = null)
+        public async Task<List<TInstance>> GetAsync<TInstance>(string sql, object? parameters = null)
         {
             var accounts = await this.QueryAsync<TInstance>(sql, parameters);
 

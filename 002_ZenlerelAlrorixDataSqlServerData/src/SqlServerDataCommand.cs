@@ -327,7 +327,7 @@ public class SqlServerDataCommand<T> : IDataCommand<T>
     /// <summary>
     /// Same behaviour as QueryAsync with parameters, but parameters may be null.
     /// </summary>
-    public async Task<List<TInstance>> Get<TInstance>(string sql, object? parameters = null)
+    public async Task<List<TInstance>> GetAsync<TInstance>(string sql, object? parameters = null)
     {
         using (IDbConnection connection = await GetOpenConnectionAsync())
         {

@@ -267,6 +267,7 @@ namespace Zenlerel.Alrorix.Export.Pacs
                 }
                 Log.Debug($"Marking reader [{reader.DeviceUid}] as deleted.");
                 reader.Status = ReaderStatus.Deleted.ToString();
+                reader.SentTime = null; // Reset sent time so the deletion is sent
                 
                 await _dataService.UpdateAsync(reader);
             }

@@ -2,7 +2,6 @@ using ZenlerelLib.CCure;
 using ZenlerelLib.PublishSubscribe;
 using Microsoft.Extensions.Logging;
 using Zenlerel.Alrorix.Common.Configuration.Abstractions;
-using Zenlerel.Alrorix.Common.Configuration.Models.Pacs;
 using Zenlerel.Alrorix.Common.Configuration;
 using Zenlerel.Alrorix.Common.Interfaces;
 using Zenlerel.Alrorix.Common.Models.Database;
@@ -17,7 +16,6 @@ using System.Threading;
 using System;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
-using Dasync.Collections;
 
 namespace Zenlerel.Alrorix.Export.Pacs.Ccure9000
 {

@@ -11,16 +11,15 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using Zenlerel.Alrorix.Common.Models.Database;
-using Zenlerel.Alrorix.Common.Models.IPaas.Bridge;
-using Zenlerel.Alrorix.Common.Scheduler;
 using Zenlerel.Alrorix.Common.Configuration.Abstractions;
+using ZenlerelLib.PublishSubscribe;
 
 namespace Zenlerel.Alrorix.Common.Integrations
 {
     /// <summary>
     /// Database access for iPaaS agent configuration, events and readers.
     /// </summary>
-    public class SydetixDbClient
+    public class SydetixDbClient : ISubscriber<AlrorixAccessEvent>, ISubscriber<AlrorixHardwareEvent>
     {
         private readonly IDataService dataService;
         private readonly RootConfig _config;
@@ -320,6 +319,24 @@ namespace Zenlerel.Alrorix.Common.Integrations
         public void SetSystemName(string systemName)
         {
             _systemName = systemName;
+        }
+
+        /// <summary>
+        /// Queues a live access event from the PACS client, typed with the system name.
+        /// </summary>
+        public async Task OnMessageAsync(AlrorixAccessEvent message)
+        {
+            message.Type = _systemName;
+            await dataService.InsertAsync(message);
+        }
+
+        /// <summary>
+        /// Queues a live hardware event from the PACS client, typed with the system name.
+        /// </summary>
+        public async Task OnMessageAsync(AlrorixHardwareEvent message)
+        {
+            message.Type = _systemName;
+            await dataService.InsertAsync(message);
         }
 
         private Dictionary<string, string> ProcessEventDetails(HardwareEvent e)

@@ -5,8 +5,6 @@ using Microsoft.Extensions.Logging;
 using System.Timers;
 using Zenlerel.Alrorix.Common.Configuration;
 using Zenlerel.Alrorix.Common.Configuration.Abstractions;
-using Utilities = ZenlerelLib.Utilities;
-using ZenlerelLib.QueryBuilder;
 
 namespace Zenlerel.Alrorix.Workers.Base
 {

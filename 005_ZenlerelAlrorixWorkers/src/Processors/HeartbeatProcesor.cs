@@ -1,13 +1,10 @@
 using Autofac;
 using Zenlerel.Alrorix.Common.Configuration;
 using Zenlerel.Alrorix.Common.Configuration.Abstractions;
-using Zenlerel.Alrorix.Common.Enum;
 using Zenlerel.Alrorix.Common.Interfaces;
 using Zenlerel.Alrorix.Common.Models.Api;
-using Zenlerel.Alrorix.Common.Models.AlrorixUtil;
 using Zenlerel.Alrorix.Common.Models.IPaas;
 using Zenlerel.Alrorix.Common.Workers;
-using ZenlerelLib.Common.Enums;
 using log4net;
 using Microsoft.Extensions.Logging;
 using System.Linq;

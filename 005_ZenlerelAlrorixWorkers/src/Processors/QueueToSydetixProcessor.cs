@@ -1,12 +1,7 @@
 using Zenlerel.Alrorix.Common.Configuration;
 using Zenlerel.Alrorix.Common.Configuration.Abstractions;
-using Zenlerel.Alrorix.Common.Enum;
 using Zenlerel.Alrorix.Common.Models.Api;
-using Zenlerel.Alrorix.Common.Models.Data;
-using Zenlerel.Alrorix.Common.Models.Alrorix;
-using Zenlerel.Alrorix.Common.Models.AlrorixUtil;
 using Zenlerel.Alrorix.Common.Workers;
-using ZenlerelLib.Common.Enums;
 using log4net;
 using Microsoft.Extensions.Logging;
 using Zenlerel.Alrorix.Common.Models.IPaas;

@@ -1,0 +1,9 @@
+namespace Zenlerel.Alrorix.Common.Models
+{
+    public enum AlrorixAccessDirection
+    {
+        Entry,
+        Exit,
+        Unknown
+    }
+}
