@@ -36,6 +36,16 @@ public class PacsEventTests
         return client;
     }
 
+    /// <summary>Saves the server data, empties the database and connects the subscribed client.</summary>
+    private static async Task<(IDataService, CCureClient)> Connected(Harness service)
+    {
+        service.SaveServer();
+        var db = await service.EmptyDatabase();
+        var client = Subscribed(service);
+        client.ValidateConnection();
+        return (db, client);
+    }
+
     private static async Task<List<AlrorixAccessEvent>> StoredAccessEvents(IDataService db, int count)
     {
         List<AlrorixAccessEvent> stored = null;
@@ -48,11 +58,8 @@ public class PacsEventTests
     public async Task Granted_live_access_events_are_stored_and_denied_ones_are_not()
     {
         await using var service = new Harness();
-        var db = await service.EmptyDatabase();
         service.Server.AccessEvents.AddRange(new[] { Access("a1", true), Access("a2", false), Access("a3", true) });
-        service.SaveServer();
-        var client = Subscribed(service);
-        client.ValidateConnection();
+        var (db, client) = await Connected(service);
 
         client.StartAccessEventListener();
 
@@ -67,11 +74,8 @@ public class PacsEventTests
     public async Task Denied_access_events_are_stored_when_all_are_sent()
     {
         await using var service = new Harness("--SendAllAccessEvents=true");
-        var db = await service.EmptyDatabase();
         service.Server.AccessEvents.AddRange(new[] { Access("a1", true), Access("a2", false) });
-        service.SaveServer();
-        var client = Subscribed(service);
-        client.ValidateConnection();
+        var (db, client) = await Connected(service);
 
         client.StartAccessEventListener();
 
@@ -82,11 +86,8 @@ public class PacsEventTests
     public async Task A_badge_property_as_cardholder_id_drops_events_whose_badge_lacks_it_and_events_without_a_door_are_dropped()
     {
         await using var service = new Harness("--CardholderIdField=Badge.CardNumber");
-        var db = await service.EmptyDatabase();
         service.Server.AccessEvents.AddRange(new[] { Access("a1", true), Access("a2", true, door: null, cardNumber: 2), Access("a3", true, cardNumber: 3) });
-        service.SaveServer();
-        var client = Subscribed(service);
-        client.ValidateConnection();
+        var (db, client) = await Connected(service);
 
         client.StartAccessEventListener();
 
@@ -97,11 +98,8 @@ public class PacsEventTests
     public async Task Live_hardware_events_are_stored_with_their_details()
     {
         await using var service = new Harness();
-        var db = await service.EmptyDatabase();
         service.Server.StatusChangeEvents.Add(Status("Door Held Open"));
-        service.SaveServer();
-        var client = Subscribed(service);
-        client.ValidateConnection();
+        var (db, client) = await Connected(service);
 
         client.StartHardwareEventListener();
 
@@ -124,11 +122,8 @@ public class PacsEventTests
     public async Task Hardware_event_filter_patterns_match_the_event_text(string pattern, bool stored)
     {
         await using var service = new Harness();
-        var db = await service.EmptyDatabase();
         service.Server.StatusChangeEvents.Add(Status("Door Held Open"));
-        service.SaveServer();
-        var client = Subscribed(service);
-        client.ValidateConnection();
+        var (db, client) = await Connected(service);
         client.HardwareEventFilter = new List<string> { "Nothing", pattern };
 
         client.StartHardwareEventListener();
