@@ -157,6 +157,7 @@ public class WorkerTests
         await worker.ConfigChanged();
         Assert.True(worker.IsRunning());
         await Harness.Until(() => Heartbeats() >= 2, 10);
+        await Task.Delay(300); // between two runs: a run still going re-arms the timer as it ends
 
         service.Get<IConfiguration>()["HeartbeatWorker:WorkerOn"] = "false";
         await worker.ConfigChanged();
