@@ -40,13 +40,14 @@ namespace Zenlerel.Alrorix.Workers
 			repository.Root.Level = Level.Info;
 
 			using var host = CreateHost(args);
+			var scope = host.Services.GetAutofacRoot();
 			await host.StartAsync();
-			await StartAsync(host.Services.GetAutofacRoot());
+			await StartAsync(scope);
 			using var onSettingsChange = ChangeToken.OnChange(host.Services.GetRequiredService<IConfiguration>().GetReloadToken,
-				() => ForEachWorker(host.Services.GetAutofacRoot(), w => w.ConfigChanged()).Wait());
+				() => ForEachWorker(scope, w => w.ConfigChanged()).Wait());
 
 			await host.WaitForShutdownAsync();
-			await StopAsync(host.Services.GetAutofacRoot());
+			await StopAsync(scope);
 		}
 
 		public static IHost CreateHost(string[] args) =>
