@@ -4,6 +4,7 @@ using Zenlerel.Alrorix.Common.Integrations;
 using Zenlerel.Alrorix.Common.Interfaces.Database;
 using Zenlerel.Alrorix.Common.Models.Database;
 using Zenlerel.Alrorix.Export.Pacs.Ccure9000;
+using Zenlerel.Alrorix.Workers.Processors;
 using ZenlerelLib.CCure;
 using ZenlerelLib.PublishSubscribe;
 
@@ -129,6 +130,21 @@ public class PacsEventTests
         client.StartHardwareEventListener();
 
         Assert.Equal(stored ? 1 : 0, (await db.GetAsync<AlrorixHardwareEvent>("SELECT * FROM HardwareEvent")).Count);
+    }
+
+    [Fact]
+    public async Task The_fetched_agent_configuration_filters_the_live_hardware_events()
+    {
+        await using var service = new Harness();
+        await service.StartIpaas();
+        File.WriteAllText(service.ConfigFile, "{\"badge_id_field_name\":\"Text1\",\"filterEvents\":[\"Door*\"]}");
+        service.Server.StatusChangeEvents.AddRange(new[] { Status("Panel Comm Lost"), Status("Door Forced Open") });
+        var (db, client) = await Connected(service);
+
+        await service.Get<AlrorixConfigProcessor>().Process();
+        client.StartHardwareEventListener();
+
+        Assert.Equal("Door Forced Open", Assert.Single(await db.GetAsync<AlrorixHardwareEvent>("SELECT * FROM HardwareEvent")).EventText);
     }
 
     [Fact]
