@@ -157,7 +157,6 @@ public class WorkerTests
         await worker.ConfigChanged();
         Assert.True(worker.IsRunning());
         await Harness.Until(() => Heartbeats() >= 2, 10);
-        await Task.Delay(300); // between two runs: a run still going re-arms the timer as it ends
 
         service.Get<IConfiguration>()["HeartbeatWorker:WorkerOn"] = "false";
         await worker.ConfigChanged();
@@ -165,6 +164,37 @@ public class WorkerTests
         var sent = Heartbeats();
         await Task.Delay(1500);
         Assert.Equal(sent, Heartbeats());
+    }
+
+    [Fact]
+    public async Task A_run_that_ends_after_the_worker_stopped_schedules_no_other()
+    {
+        await using var service = new Harness("--HeartbeatWorker:WorkerOn=true", "--HeartbeatWorker:IntervalInSeconds=1");
+        await service.StartIpaas();
+        var worker = service.Get<HeartbeatIntervalWorker>();
+        await worker.StartWorker();
+        await worker.StopWorker();
+
+        await worker.RunAsync();
+
+        var sent = service.Calls().Count;
+        await Task.Delay(1500);
+        Assert.Equal(sent, service.Calls().Count);
+    }
+
+    [Fact]
+    public async Task A_run_without_an_interval_ends_and_frees_the_next_run()
+    {
+        await using var service = new Harness("--HeartbeatWorker:WorkerOn=true", "--HeartbeatWorker:IntervalInSeconds=");
+        await service.StartIpaas();
+        var worker = service.Get<HeartbeatIntervalWorker>();
+        await worker.StartWorker();
+
+        await worker.RunAsync();
+        await worker.RunAsync();
+
+        Assert.True(service.Calls().Count >= 2);
+        await worker.StopWorker();
     }
 
     private class NightlyWorker : NightlyWorkerBase<HeartbeatProcesor>

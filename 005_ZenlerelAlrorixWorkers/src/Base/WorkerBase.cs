@@ -54,17 +54,17 @@ namespace Zenlerel.Alrorix.Workers.Base
 			var newConfig = _configHandler.Get(true);
 			var newWorkerConfig = GetFromConfig(newConfig);
 
-			// Runs before the new config is stored, so the rescheduled delay is still worked out
-			// from the old worker config.
+			_config = newConfig;
+			_workerConfig = newWorkerConfig;
+
+			// Runs after the new config is stored, so the rescheduled delay is worked out from the
+			// new worker config.
 			if(_workerTimer.Enabled)
 			{
 				_workerTimer.Stop();
 				_workerTimer.Interval = GetNextStartTime();
 				_workerTimer.Start();
 			}
-
-			_config = newConfig;
-			_workerConfig = newWorkerConfig;
 			
 			// Only the change of the WorkerOn flag starts or stops the worker; a config change
 			// alone doesn't restart it.
@@ -145,10 +145,13 @@ namespace Zenlerel.Alrorix.Workers.Base
 			catch (Exception e)
 			{
 				_log.LogError(e, "Failed to get the config from the database");
-				// The config read failed, so the timer is restarted with its existing interval to
-				// retry, and the lock is released by hand because this return bypasses the finally
-				// below.
-				_workerTimer.Start();
+				// The config read failed, so a running worker's timer is restarted with its existing
+				// interval to retry, and the lock is released by hand because this return bypasses
+				// the finally below.
+				if (_isRunning)
+				{
+					_workerTimer.Start();
+				}
 				_runMutex.Release();
 				return;
 			}
@@ -165,11 +168,22 @@ namespace Zenlerel.Alrorix.Workers.Base
 			}
 			finally
 			{
-				// The finally block re-arms the timer and releases the lock even when Process
-				// throws.
-				_workerTimer.Interval = GetNextStartTime();
-				_workerTimer.Start();
+				// The finally block releases the lock and, while the worker runs, re-arms the timer
+				// even when Process throws; a next start that can't be worked out (no interval or
+				// run time) is logged and leaves the timer stopped.
 				_runMutex.Release();
+				try
+				{
+					if (_isRunning)
+					{
+						_workerTimer.Interval = GetNextStartTime();
+						_workerTimer.Start();
+					}
+				}
+				catch (Exception e)
+				{
+					_log.LogError(e, "Failed to schedule the next run of Worker<" + GetType().Name + ">");
+				}
 			}
 		}
 	}
