@@ -159,14 +159,15 @@ namespace Zenlerel.Alrorix.Export.Pacs
             }
             catch (Exception ex)
             {
-                // Errors are logged and swallowed here, so ProcessCaching still goes on to cache
-                // readers after a cardholder failure.
+                // Errors are logged and rethrown, so ProcessCaching reports a cardholder failure
+                // to its caller.
                 Log.Error("Error occurred while caching cardholders.", ex);
+                throw;
             }
         }
         
         /// <summary>
-        /// Unlike CacheCardholders, exceptions here propagate to ProcessCaching, which logs and
+        /// As with CacheCardholders, exceptions here propagate to ProcessCaching, which logs and
         /// rethrows them.
         /// </summary>
         public async Task CacheReaders()

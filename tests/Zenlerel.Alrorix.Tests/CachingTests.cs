@@ -43,6 +43,22 @@ public class CachingTests
     }
 
     [Fact]
+    public async Task A_database_failure_while_caching_cardholders_reaches_the_caller()
+    {
+        await using var service = new Harness();
+        var db = await service.EmptyDatabase();
+        await db.ExecuteAsync("ALTER TABLE Cardholder RENAME TO CardholderAway");
+        try
+        {
+            await Assert.ThrowsAsync<Microsoft.Data.Sqlite.SqliteException>(() => service.Get<IPacsCacher>().ProcessCaching());
+        }
+        finally
+        {
+            await db.ExecuteAsync("ALTER TABLE CardholderAway RENAME TO Cardholder");
+        }
+    }
+
+    [Fact]
     public async Task Cardholders_are_not_cached_when_caching_is_off()
     {
         await using var service = new Harness("--CacheCardholders=false");

@@ -72,12 +72,30 @@ public class PacsEventTests
     }
 
     [Fact]
-    public async Task Denied_access_events_are_stored_when_all_are_sent()
+    public async Task Denied_access_events_are_stored_and_recovered_when_all_are_sent()
     {
         await using var service = new Harness("--SendAllAccessEvents=true");
         service.Server.AccessEvents.AddRange(new[] { Access("a1", true), Access("a2", false) });
+        service.Server.HistoricAccessEvents.Add(new HistoricAccessEvent { GUID = "h-denied", AccessGranted = false, UtcTime = DateTime.UtcNow.AddHours(-1) });
         var (db, client) = await Connected(service);
 
+        client.StartAccessEventListener();
+
+        Assert.Equal(new[] { "a1", "a2" }, (await StoredAccessEvents(db, 2)).Select(e => e.EventId));
+        Assert.Equal("h-denied", Assert.Single(client.GetHistoricAccessEvents()).EventId);
+    }
+
+    [Fact]
+    public async Task Starting_the_access_listener_again_listens_again()
+    {
+        await using var service = new Harness();
+        service.Server.AccessEvents.Add(Access("a1", true));
+        var (db, client) = await Connected(service);
+        client.StartAccessEventListener();
+        await StoredAccessEvents(db, 1);
+
+        service.Server.AccessEvents.Add(Access("a2", true));
+        service.SaveServer();
         client.StartAccessEventListener();
 
         Assert.Equal(new[] { "a1", "a2" }, (await StoredAccessEvents(db, 2)).Select(e => e.EventId));

@@ -59,6 +59,7 @@ namespace Zenlerel.Alrorix.Export.Pacs.Ccure9000
         // Access event queue and processing
         private SemaphoreSlim _processingLock = new SemaphoreSlim(1, 1);
         private ConcurrentQueue<AccessEvent> _accessEventQueue = new ConcurrentQueue<AccessEvent>();
+        private Task _accessEventQueueTask;
 
         // Subscribers
         private List<ISubscriber<AlrorixHardwareEvent>> _hardwareEventSubscribers = new List<ISubscriber<AlrorixHardwareEvent>>();
@@ -133,8 +134,9 @@ namespace Zenlerel.Alrorix.Export.Pacs.Ccure9000
 
             List<AlrorixAccessEvent> saveEvents = new List<AlrorixAccessEvent>();
 
-            // Only granted access events are returned, whatever SendAllAccessEvents is set to.
-            foreach (var e in events.Where(e => e.AccessGranted == true))
+            // Only granted access events are returned unless SendAllAccessEvents is set, as on the
+            // live path.
+            foreach (var e in events.Where(e => e.AccessGranted == true || _config.SendAllAccessEvents))
             {
                 saveEvents.Add(e.GetAlrorixAccessEvent());
             }
@@ -335,16 +337,16 @@ namespace Zenlerel.Alrorix.Export.Pacs.Ccure9000
                 }
                 else
                 {
-                    // When a listener already exists it is only stopped, not restarted or
+                    // When a listener already exists it is stopped and started again, not
                     // replaced. Callers that need a fresh listener must call
                     // StopAccessEventListener first, which sets the field to null.
                     _accessEventListener?.StopListen();
+                    _accessEventListener?.StartListen();
                 }
 
-                // Each call starts another queue-draining loop, and those loops never exit. After
-                // several starts or reconnections, several loops dequeue from the same queue in
-                // parallel.
-                _ = Task.Run(() => ProcessAccessEventQueue());
+                // The queue-draining loop never exits, so only the first call starts it; later
+                // starts and reconnections reuse it.
+                _accessEventQueueTask ??= Task.Run(() => ProcessAccessEventQueue());
 
                 return "CCure";
             }
@@ -551,11 +553,16 @@ namespace Zenlerel.Alrorix.Export.Pacs.Ccure9000
             {
                 IsAccessEventListenerOnline = false;
 
-                // Stop the CCURE listener
-                if (_accessEventListener is not null && _accessEventListener.ConnectionStatus == "Connected")
+                // Stop the CCURE listener, connected or not, and detach its handlers so a
+                // dropped listener raises no further callbacks
+                if (_accessEventListener is not null)
                 {
                     _log.LogError("Stopping access event listener [" + _accessEventListener.ListenerName + "]");                       
 
+                    _accessEventListener.HardwareEventReceived -= AccessEventListener_AccessEventReceived;
+                    _accessEventListener.OnConnectionEstablished -= AccessEventListener_OnConnectionEstablished;
+                    _accessEventListener.ConnectionLost -= AccessEventListener_ConnectionLost;
+                    _accessEventListener.OnErrorReceived -= AccessEventListener_OnErrorReceived;
                     _accessEventListener?.StopListen();
                     _accessEventListener?.Dispose();
                 }
@@ -619,7 +626,8 @@ namespace Zenlerel.Alrorix.Export.Pacs.Ccure9000
             }
             catch (Exception ex)
             {
-                _log.LogError("Exception caught starting access event listener", ex);
+                _log.LogError("Exception caught starting hardware event listener", ex);
+                throw;
             }
 
             return _config.HardwareEventSubscriptionId;
@@ -754,11 +762,16 @@ namespace Zenlerel.Alrorix.Export.Pacs.Ccure9000
             {
                 IsHardwareEventListenerOnline = false;
 
-                // Stop the CCURE listener
-                if (_hardwareEventListener is not null && _hardwareEventListener.ConnectionStatus == "Connected")
+                // Stop the CCURE listener, connected or not, and detach its handlers so a
+                // dropped listener raises no further callbacks
+                if (_hardwareEventListener is not null)
                 {
                     _log.LogError("Stop hardware event listener [" + _hardwareEventListener.ListenerName + "]");
 
+                    _hardwareEventListener.HardwareEventReceived -= HardwareEventListener_HardwareEventReceived;
+                    _hardwareEventListener.OnConnectionEstablished -= HardwareEventListener_OnConnectionEstablished;
+                    _hardwareEventListener.ConnectionLost -= HardwareEventListener_ConnectionLost;
+                    _hardwareEventListener.OnErrorReceived -= HardwareEventListener_OnErrorReceived;
                     _hardwareEventListener?.StopListen();
                     _hardwareEventListener?.Dispose();
                 }
@@ -1138,8 +1151,8 @@ namespace Zenlerel.Alrorix.Export.Pacs.Ccure9000
                     // Restart the listener
                     StartHardwareEventListener();
 
-                    // StartHardwareEventListener catches its own exceptions, so a failed start
-                    // shows up only as the flag staying false.
+                    // The online flag is set later by a callback, as for the access listener; a
+                    // start that throws is logged by the catch below and the loop goes on.
                     if (IsHardwareEventListenerOnline)
                     {
                         _log.LogInformation($"Successfully reconnected hardware event listener after {attemptCount} attempts");
