@@ -58,10 +58,10 @@ public sealed class Harness : IAsyncDisposable
         return db;
     }
 
-    /// <summary>Starts the iPaaS stand-in with the given key and points the settings at it.</summary>
-    public async Task StartIpaas(string key = ApiKey)
+    /// <summary>Starts the iPaaS stand-in with the given key (on a free port unless given) and points the settings at it.</summary>
+    public async Task StartIpaas(string key = ApiKey, int port = 0)
     {
-        _ipaas = IpaasStandIn.Build(new[] { "--urls", "http://127.0.0.1:0", "--ApiKey", ApiKey, "--RecordFile", RecordFile, "--ConfigFile", ConfigFile });
+        _ipaas = IpaasStandIn.Build(new[] { "--urls", "http://127.0.0.1:" + port, "--ApiKey", ApiKey, "--RecordFile", RecordFile, "--ConfigFile", ConfigFile });
         await _ipaas.StartAsync();
         _settings.Add("--SydetixConfiguration:BaseUrl=" + _ipaas.Urls.First() + "/");
         _settings.Add("--SydetixConfiguration:ApiKey=" + key);

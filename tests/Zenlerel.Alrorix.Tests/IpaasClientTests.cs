@@ -57,6 +57,23 @@ public class IpaasClientTests
     }
 
     [Fact]
+    public async Task A_send_that_found_no_iPaaS_is_sent_again_once_it_answers()
+    {
+        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        await using var service = new Harness($"--SydetixConfiguration:BaseUrl=http://127.0.0.1:{port}/", "--SydetixConfiguration:ApiKey=" + Harness.ApiKey);
+
+        var sending = service.Get<IpaasRestApiClient>().SendHeartbeat(new AgentStatus("RUNNING", true));
+        await Task.Delay(300);
+        await service.StartIpaas(port: port);
+
+        Assert.True(await sending);
+        Assert.Equal("/ipaas/v1/agent/heartbeat", Assert.Single(service.Calls()).Path);
+    }
+
+    [Fact]
     public async Task A_wrong_key_is_refused()
     {
         await using var service = new Harness();
@@ -90,6 +107,7 @@ public class IpaasClientTests
     {
         await using var service = new Harness();
         await service.StartIpaas();
+        File.WriteAllText(service.ConfigFile, "{\"badge_id_field_name\":\"Text1\"}");
 
         await service.Get<IpaasRestApiClient>().SelfValidation();
 

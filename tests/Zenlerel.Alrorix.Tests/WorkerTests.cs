@@ -140,6 +140,22 @@ public class WorkerTests
         Assert.Equal("agentConfig", Assert.Single(await db.GetAsync<AlrorixConfig>("SELECT * FROM AlrorixConfig")).type);
         var stored = await service.Get<Zenlerel.Alrorix.Common.Integrations.SydetixDbClient>().GetConfig();
         Assert.Equal(("Text9", 20), (stored.badge_id_field_name, stored.submit_frequency));
+
+        // The same badge field again keeps the cardholders cached since.
+        await db.InsertAsync(new AlrorixCardholder { InternalCardholderId = "p1", AlrorixCardholderId = "E1", LastModifiedTime = DateTime.UtcNow });
+        await service.Get<AlrorixConfigProcessor>().Process();
+        Assert.Single(await db.GetAsync<AlrorixCardholder>("SELECT * FROM Cardholder"));
+
+        // A configuration that can't be stored fails the run.
+        await db.ExecuteAsync("ALTER TABLE AlrorixConfig RENAME TO AlrorixConfigAway");
+        try
+        {
+            await Assert.ThrowsAsync<Microsoft.Data.Sqlite.SqliteException>(() => service.Get<AlrorixConfigProcessor>().Process());
+        }
+        finally
+        {
+            await db.ExecuteAsync("ALTER TABLE AlrorixConfigAway RENAME TO AlrorixConfig");
+        }
     }
 
     [Fact]

@@ -23,6 +23,7 @@ namespace Zenlerel.Alrorix.Common.Integrations
     {
         private readonly IDataService dataService;
         private readonly RootConfig _config;
+        private string _cardholderIdField;
 
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private string _systemName;
@@ -32,6 +33,7 @@ namespace Zenlerel.Alrorix.Common.Integrations
             // Read once here; later changes to the root configuration are not seen by this
             // instance.
             _config = configHandler.Get(false);
+            _cardholderIdField = _config.CardholderIdField;
         }
 
         public static ServerStatus GetServerStatus()
@@ -78,14 +80,15 @@ namespace Zenlerel.Alrorix.Common.Integrations
         {
             try
             {
-                // The comparison is against the configuration read once in the constructor, so a
-                // second call in the same lifetime still compares with that startup value.
-                if (config.badge_id_field_name != _config.CardholderIdField) 
+                // The comparison starts from the configuration read in the constructor and then
+                // follows the last badge id field that cleared the table.
+                if (config.badge_id_field_name != _cardholderIdField)
                 {
                     log.Debug("Cardholder ID field has changed. Delete cardholder records");
                     // Changing the badge id field makes every cached cardholder mapping stale, so
                     // the whole Cardholder table is cleared before the new setting is stored.
                     await dataService.ExecuteAsync("Delete from Cardholder");
+                    _cardholderIdField = config.badge_id_field_name;
                 }
 
                 var dbConfig = (await dataService.GetAsync<AlrorixConfig>("Select * from AlrorixConfig where type = 'agentConfig'")).FirstOrDefault();
@@ -114,9 +117,9 @@ namespace Zenlerel.Alrorix.Common.Integrations
             }
             catch (Exception ex)
             {
-                // Failures are logged and swallowed, so the caller gets no sign that the config
-                // was not saved.
+                // Failures are logged and rethrown, so the caller knows the config was not saved.
                 log.Error("Exception caught processing request", ex);
+                throw;
             }
 
             return;
@@ -153,6 +156,7 @@ namespace Zenlerel.Alrorix.Common.Integrations
 			catch (Exception ex)
 			{
 				log.Error("Exception caught processing request", ex);
+				throw;
 			}
 
 			return;

@@ -44,7 +44,11 @@ public class RecurringTask
         log.Debug($"{name} -> Execute Action Upon Start at " + DateTime.Now.ToString("h:mm:ss tt"));
         Exec();
         
-        timer?.Start();
+        // A failed first run has ended the task, so the timer is started only while it is active.
+        if (active)
+        {
+            timer?.Start();
+        }
     }
 
     private void Timer_Elapsed(object? sender, ElapsedEventArgs e)

@@ -62,7 +62,7 @@ namespace Zenlerel.Alrorix.Common.Models.Api
 
 
                 Console.WriteLine("\n- Validating config... ");
-                var config = await this.GetConfig() ?? new AgentConfig();
+                var config = await this.GetConfig();
                 Console.WriteLine($"-- Config: {config}");
 
                 if (config != null)
@@ -109,13 +109,14 @@ namespace Zenlerel.Alrorix.Common.Models.Api
 
             string requestBody = JsonConvert.SerializeObject(message);
 
-            var req = _client.Request(url)
+            // The policy calls this again on every retry, so each attempt sends a new request.
+            Func<Task<IFlurlResponse>> req = () => _client.Request(url)
                         .WithHeader("Authentication", _apiKey)
                         .WithHeader("Content-Type", "application/json")
                         .PostStringAsync(requestBody, completionOption: HttpCompletionOption.ResponseContentRead);
             _log.Debug($"Sending post request to [{url}]:\n{requestBody}");
 
-            var polly = await PolicyManager.GetDefaultAsyncFlurlPolicy(null).ExecuteAsync(() => req);
+            var polly = await PolicyManager.GetDefaultAsyncFlurlPolicy(null).ExecuteAsync(req);
             return polly.ResponseMessage.IsSuccessStatusCode;
         }
 
@@ -133,13 +134,13 @@ namespace Zenlerel.Alrorix.Common.Models.Api
 
             string requestBody = JsonConvert.SerializeObject(message);
 
-            var req = _client.Request(url)
+            Func<Task<IFlurlResponse>> req = () => _client.Request(url)
                         .WithHeader("Authentication", _apiKey)
                         .WithHeader("Content-Type", "application/json")
                         .PostStringAsync(requestBody, completionOption: HttpCompletionOption.ResponseContentRead);
             _log.Debug($"Sending post request to [{url}]:\n{requestBody}");
 
-            var polly = await PolicyManager.GetDefaultAsyncFlurlPolicy(null).ExecuteAsync(() => req);
+            var polly = await PolicyManager.GetDefaultAsyncFlurlPolicy(null).ExecuteAsync(req);
             return polly.ResponseMessage.IsSuccessStatusCode;
         }
 
@@ -157,13 +158,13 @@ namespace Zenlerel.Alrorix.Common.Models.Api
 
             string requestBody = JsonConvert.SerializeObject(message);
 
-            var req = _client.Request(url)
+            Func<Task<IFlurlResponse>> req = () => _client.Request(url)
                         .WithHeader("Authentication", _apiKey)
                         .WithHeader("Content-Type", "application/json")
                         .PostStringAsync(requestBody, completionOption: HttpCompletionOption.ResponseContentRead);
             _log.Debug($"Sending post request to [{url}]:\n{requestBody}");
 
-            var polly = await PolicyManager.GetDefaultAsyncFlurlPolicy(null).ExecuteAsync(() => req);
+            var polly = await PolicyManager.GetDefaultAsyncFlurlPolicy(null).ExecuteAsync(req);
             return polly.ResponseMessage.IsSuccessStatusCode;
         }
 
@@ -181,13 +182,13 @@ namespace Zenlerel.Alrorix.Common.Models.Api
 
             string requestBody = JsonConvert.SerializeObject(message);
 
-            var req = _client.Request(url)
+            Func<Task<IFlurlResponse>> req = () => _client.Request(url)
                         .WithHeader("Authentication", _apiKey)
                         .WithHeader("Content-Type", "application/json")
                         .PostStringAsync(requestBody, completionOption: HttpCompletionOption.ResponseContentRead);
             _log.Debug($"Sending post request to [{url}]:\n{requestBody}");
 
-            var polly = await PolicyManager.GetDefaultAsyncFlurlPolicy(null).ExecuteAsync(() => req);
+            var polly = await PolicyManager.GetDefaultAsyncFlurlPolicy(null).ExecuteAsync(req);
             return polly.ResponseMessage.IsSuccessStatusCode;
         }
 
@@ -206,13 +207,13 @@ namespace Zenlerel.Alrorix.Common.Models.Api
             string requestBody = JsonConvert.SerializeObject(message);
             var content = new CapturedJsonContent(requestBody);
 
-            var req = _client.Request(url)
+            Func<Task<IFlurlResponse>> req = () => _client.Request(url)
                         .WithHeader("Authentication", _apiKey)
                         .WithHeader("Content-Type", "application/json")
                         .SendAsync(HttpMethod.Delete, content, default, HttpCompletionOption.ResponseContentRead);
             _log.Debug($"Sending delete request to [{url}]:\n{requestBody}");
 
-            var polly = await PolicyManager.GetDefaultAsyncFlurlPolicy(null).ExecuteAsync(() => req);
+            var polly = await PolicyManager.GetDefaultAsyncFlurlPolicy(null).ExecuteAsync(req);
             return polly.ResponseMessage.IsSuccessStatusCode;
         }
 
@@ -228,13 +229,13 @@ namespace Zenlerel.Alrorix.Common.Models.Api
 
             string requestBody = JsonConvert.SerializeObject(status);
 
-            var req = _client.Request(url)
+            Func<Task<IFlurlResponse>> req = () => _client.Request(url)
                         .WithHeader("Authentication", _apiKey)
                         .WithHeader("Content-Type", "application/json")
                         .PostStringAsync(requestBody, completionOption: HttpCompletionOption.ResponseContentRead);
             _log.Debug($"Sending post request to [{url}]:\n{requestBody}");
 
-            var polly = await PolicyManager.GetDefaultAsyncFlurlPolicy(null).ExecuteAsync(() => req);
+            var polly = await PolicyManager.GetDefaultAsyncFlurlPolicy(null).ExecuteAsync(req);
             return polly.ResponseMessage.IsSuccessStatusCode;
         }
 
