@@ -14,11 +14,12 @@ using System.Threading.Tasks;
 
 namespace Zenlerel.Alrorix.Data.Sqlite.Data
 {
-    public class SqliteDataCommand<T> : IDataCommand<T>
+    public class SqliteDataCommand<T> : IDataCommand<T>, IDisposable
     {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         private SqliteConnection dbConnection;
+        private readonly SemaphoreSlim openLock = new SemaphoreSlim(1, 1);
 
         public SqliteDataCommand()
         {
@@ -30,10 +31,10 @@ namespace Zenlerel.Alrorix.Data.Sqlite.Data
             this.dbConnection = new SqliteConnection(connectionString);
 
             // The open is started on a thread-pool task and not awaited, so the constructor
-            // returns while the connection may still be closed; nothing observes an exception
-            // thrown by this open.
+            // returns while the connection may still be closed; it goes through the same lock as
+            // every call, and nothing observes an exception thrown by this open.
             Task.Run(async () => {
-                await this.dbConnection.OpenAsync();
+                await this.EnsureConnectionOpenAsync();
             });
 
             if (this.dbConnection == null)
@@ -255,12 +256,29 @@ namespace Zenlerel.Alrorix.Data.Sqlite.Data
         {
             // Every public operation goes through this check, so a call that arrives before the
             // background open from the constructor has finished, or after the connection has
-            // closed, opens it here. A null connection is passed over, and the following Dapper
-            // call then runs against it as it stands.
-            if (dbConnection is not null && dbConnection.State != ConnectionState.Open)
+            // closed, opens it here; the lock lets only one caller open at a time. A null
+            // connection is passed over, and the following Dapper call then runs against it as it
+            // stands.
+            await openLock.WaitAsync();
+            try
             {
-                await dbConnection.OpenAsync();
+                if (dbConnection is not null && dbConnection.State != ConnectionState.Open)
+                {
+                    await dbConnection.OpenAsync();
+                }
             }
+            finally
+            {
+                openLock.Release();
+            }
+        }
+
+        /// <summary>
+        /// Closes the connection and releases the database file.
+        /// </summary>
+        public void Dispose()
+        {
+            dbConnection?.Dispose();
         }
 
         /// <summary>
