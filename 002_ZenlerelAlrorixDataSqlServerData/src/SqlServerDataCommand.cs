@@ -90,8 +90,8 @@ public class SqlServerDataCommand<T> : IDataCommand<T>
 
     private async Task ApplySchemaMigrations(SqlConnection connection)
     {
-        // Any migration error is logged and swallowed, so InitPacsDatabase still completes and
-        // logs success with the schema possibly only partly migrated.
+        // Any migration error is logged and rethrown, so InitPacsDatabase fails instead of
+        // reporting success with the schema only partly migrated.
         try
         {
             Log.Debug("Checking for schema migrations...");
@@ -166,6 +166,7 @@ public class SqlServerDataCommand<T> : IDataCommand<T>
         catch (Exception ex)
         {
             Log.Error("Error during schema migration", ex);
+            throw;
         }
     }
     
