@@ -57,7 +57,7 @@ public class IpaasClientTests
     }
 
     [Fact]
-    public async Task A_send_that_found_no_iPaaS_is_sent_again_once_it_answers()
+    public async Task Sends_that_found_no_iPaaS_are_sent_again_once_it_answers()
     {
         var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         free.Start();
@@ -65,12 +65,15 @@ public class IpaasClientTests
         free.Stop();
         await using var service = new Harness($"--SydetixConfiguration:BaseUrl=http://127.0.0.1:{port}/", "--SydetixConfiguration:ApiKey=" + Harness.ApiKey);
 
-        var sending = service.Get<IpaasRestApiClient>().SendHeartbeat(new AgentStatus("RUNNING", true));
+        var client = service.Get<IpaasRestApiClient>();
+        var posting = client.SendHeartbeat(new AgentStatus("RUNNING", true));
+        var deleting = client.DeleteReaders(new ReaderMessage { readers = { new AlrorixReader { DeviceUid = "d1" } } });
         await Task.Delay(300);
         await service.StartIpaas(port: port);
 
-        Assert.True(await sending);
-        Assert.Equal("/ipaas/v1/agent/heartbeat", Assert.Single(service.Calls()).Path);
+        Assert.True(await posting);
+        Assert.True(await deleting);
+        Assert.Equal(new[] { "DELETE", "POST" }, service.Calls().Select(c => c.Method).Order());
     }
 
     [Fact]

@@ -205,12 +205,13 @@ namespace Zenlerel.Alrorix.Common.Models.Api
             var url = _baseUrl + "ipaas/v1/ingestion/safety/readersmapping";
 
             string requestBody = JsonConvert.SerializeObject(message);
-            var content = new CapturedJsonContent(requestBody);
+            // A sent content is disposed, so each attempt takes a new one.
+            Func<HttpContent> content = () => new CapturedJsonContent(requestBody);
 
             Func<Task<IFlurlResponse>> req = () => _client.Request(url)
                         .WithHeader("Authentication", _apiKey)
                         .WithHeader("Content-Type", "application/json")
-                        .SendAsync(HttpMethod.Delete, content, default, HttpCompletionOption.ResponseContentRead);
+                        .SendAsync(HttpMethod.Delete, content(), default, HttpCompletionOption.ResponseContentRead);
             _log.Debug($"Sending delete request to [{url}]:\n{requestBody}");
 
             var polly = await PolicyManager.GetDefaultAsyncFlurlPolicy(null).ExecuteAsync(req);
