@@ -19,15 +19,15 @@ namespace Zenlerel.Alrorix.Export.Pacs
 
         IPacsClient _pacsClient;
         readonly IDataService _dataService;
-        IConfigHandler<RootConfig> _ConfigHandler;
+        IConfigHandler<RootConfig> _configHandler;
         RootConfig _config;
         List<AlrorixReader> _readers = new();
         List<AlrorixCardholder> _cardholders = new();
 
         public PacsCacher(IPacsClient pacsClient, IDataService dataService, IConfigHandler<RootConfig> configHandler)
         {
-            _ConfigHandler = configHandler;
-            _config = _ConfigHandler.Get(false);
+            _configHandler = configHandler;
+            _config = _configHandler.Get(false);
             _dataService = dataService;
             _pacsClient = pacsClient;
         }

@@ -50,7 +50,7 @@ namespace Zenlerel.Alrorix.Export.Pacs.Ccure9000
         private CancellationTokenSource _hardwareReconnectionCancellationTokenSource;
 
         private ILogger<CCureClient> _log;
-        private IConfigHandler<RootConfig> _ConfigHandler;
+        private IConfigHandler<RootConfig> _configHandler;
         private RootConfig _config;
 
         public string Name => "Ccure9000";
@@ -74,8 +74,8 @@ namespace Zenlerel.Alrorix.Export.Pacs.Ccure9000
         public CCureClient(ILogger<CCureClient> log, IConfigHandler<RootConfig> configHandler)
         {
             _log = log;
-            _ConfigHandler = configHandler;
-            _config = _ConfigHandler.Get();
+            _configHandler = configHandler;
+            _config = _configHandler.Get();
 
             // _initialized is never set to true, so this block always runs.
             if (!_initialized)

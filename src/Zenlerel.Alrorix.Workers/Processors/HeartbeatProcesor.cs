@@ -18,10 +18,10 @@ namespace Zenlerel.Alrorix.Workers.Processors
 	public class HeartbeatProcesor : IProcessor
 	{
 		private static readonly ILog _uptimeLogger = LogManager.GetLogger("UptimeLogger");
-		private RootConfig Config = new RootConfig();
+		private RootConfig _config = new RootConfig();
 
 		private ILogger _log;
-		private readonly IConfigHandler<RootConfig> _ConfigHandler;
+		private readonly IConfigHandler<RootConfig> _configHandler;
 		private SydetixClientWrapper _sydetixClientWrapper;
 		private IpaasRestApiClient _ipaasClient;
 		private readonly ILifetimeScope _scope;
@@ -43,7 +43,7 @@ namespace Zenlerel.Alrorix.Workers.Processors
 			)
 		{	
 			_log = log;
-			_ConfigHandler = configHandler;
+			_configHandler = configHandler;
 			_sydetixClientWrapper = sydetixClientWrapper;
 			_ipaasClient = ipaasClient;
 			_scope = scope;

@@ -15,15 +15,15 @@ namespace Zenlerel.Alrorix.Workers.Processors
 	{
 		private static readonly ILog _uptimeLogger = LogManager.GetLogger("UptimeLogger");
 
-		private readonly IConfigHandler<RootConfig> _ConfigHandler;
-		private RootConfig Config = new RootConfig();
+		private readonly IConfigHandler<RootConfig> _configHandler;
+		private RootConfig _config = new RootConfig();
 		private SydetixClientWrapper _ipaasClient;
 		private ILogger _log;
 
 		public QueueToSydetixProcessor(ILogger<QueueToSydetixProcessor> log, IConfigHandler<RootConfig> configHandler, SydetixClientWrapper ipaasClient)
 		{
 			_log = log;
-			_ConfigHandler = configHandler;
+			_configHandler = configHandler;
 			_ipaasClient = ipaasClient;
 		}
 

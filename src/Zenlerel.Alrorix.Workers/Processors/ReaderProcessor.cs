@@ -13,14 +13,14 @@ namespace Zenlerel.Alrorix.Workers.Processors
 	{
 		private static readonly ILog _uptimeLogger = LogManager.GetLogger("UptimeLogger");
 		private ILogger _log;
-		private readonly IConfigHandler<RootConfig> _ConfigHandler;
-		private RootConfig _Config = new RootConfig();
+		private readonly IConfigHandler<RootConfig> _configHandler;
+		private RootConfig _config = new RootConfig();
 		private SydetixClientWrapper _sydetixClient;
 
 		public ReaderProcessor(ILogger<ReaderProcessor> log, IConfigHandler<RootConfig> configHandler, SydetixClientWrapper broker)
 		{
 			_log = log;
-			_ConfigHandler = configHandler;
+			_configHandler = configHandler;
 			_sydetixClient = broker;
 		}
 
