@@ -300,7 +300,7 @@ namespace Zenlerel.Alrorix.Common.Integrations
 
         public async Task<List<AlrorixReader>> GetDeletedReaders()
         {
-            return await GetAlroRixReaders(false);
+            return await GetAlrorixReaders(false);
         }
 
         public async Task UpdateReaderSentTimes(List<AlrorixReader> readers)
@@ -359,10 +359,10 @@ namespace Zenlerel.Alrorix.Common.Integrations
 
         public async Task<List<AlrorixReader>> GetReaders(bool includeAll = false)
         {
-            return await GetAlroRixReaders(includeAll);
+            return await GetAlrorixReaders(includeAll);
         }
 
-        private async Task<List<AlrorixReader>> GetAlroRixReaders(bool includeAll = false)
+        private async Task<List<AlrorixReader>> GetAlrorixReaders(bool includeAll = false)
         {
             var query = includeAll ? "Select * from Reader" : "Select * from Reader where SentTime is null";
             log.Debug(includeAll ? "Get all readers" : "Get readers that haven't been sent");

@@ -15,17 +15,17 @@ public class RecurringTask
             MethodBase.GetCurrentMethod().DeclaringType);
     private Timer timer = null!;
     private Action action = null!;
-    private CancellationTokenSource parentToken = null!;
+    private CancellationTokenSource parentTokenSource = null!;
     private string name = "";
     private bool active = true;
 
-    public RecurringTask(string name, Action action, CancellationTokenSource token, int frequencyInSeconds = 60)
+    public RecurringTask(string name, Action action, CancellationTokenSource tokenSource, int frequencyInSeconds = 60)
     {
         this.name = name;
         // The interval is in milliseconds, so the default 60 seconds becomes 60000.
         timer = new Timer(frequencyInSeconds * 1000);
         timer.Elapsed += Timer_Elapsed;
-        parentToken = token;
+        parentTokenSource = tokenSource;
         this.action = action;
     }
 
@@ -54,7 +54,7 @@ public class RecurringTask
     private void Timer_Elapsed(object? sender, ElapsedEventArgs e)
     {
         // After cancellation, a tick throws here before logging or running the action.
-        parentToken.Token.ThrowIfCancellationRequested();
+        parentTokenSource.Token.ThrowIfCancellationRequested();
 
         log.Debug($"{name} -> Execute Action Upon Timer Elapsed at " + DateTime.Now.ToString("h:mm:ss tt"));
         Exec();        
@@ -70,16 +70,16 @@ public class RecurringTask
         {
             // Failures never reach the caller. They end the schedule instead.
             log.Error("Critical error on " + name + " task" , e);            
-            Destory();
+            Destroy();
         }
     }
 
     public bool IsActive() => active;
 
-    public void Destory()
+    public void Destroy()
     {
         // This cancels the shared source, so every other holder of it sees cancellation.
-        parentToken.Cancel();
+        parentTokenSource.Cancel();
         timer?.Stop();
         active = false;
     }

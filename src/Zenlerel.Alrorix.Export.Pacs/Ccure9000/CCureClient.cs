@@ -266,15 +266,15 @@ namespace Zenlerel.Alrorix.Export.Pacs.Ccure9000
                             cardholderId = personnel.GetPropertyValue<string>(_config.CardholderIdField);
                         }
 
-                        AlrorixCardholder alrorixCardholderId = new AlrorixCardholder()
+                        AlrorixCardholder alrorixCardholder = new AlrorixCardholder()
                         {
                             AlrorixCardholderId = cardholderId,
                             InternalCardholderId = personnel.GUID,
                             LastModifiedTime = DateTime.UtcNow
                         };
 
-                        _log.LogDebug($"Adding cardholder to cache: InternalCardholderId=[{alrorixCardholderId.InternalCardholderId}] AlrorixCardholderId=[{alrorixCardholderId.AlrorixCardholderId}]");
-                        alrorixCardholders.Add(alrorixCardholderId);
+                        _log.LogDebug($"Adding cardholder to cache: InternalCardholderId=[{alrorixCardholder.InternalCardholderId}] AlrorixCardholderId=[{alrorixCardholder.AlrorixCardholderId}]");
+                        alrorixCardholders.Add(alrorixCardholder);
                     }
                     catch (Exception ex)
                     {

@@ -90,11 +90,11 @@ namespace Zenlerel.Alrorix.Workers.Processors
 				// offline marks the connection unhealthy.
 				var isHealthy = _pacsClient.IsApiOnline && _pacsClient.IsAccessEventListenerOnline && _pacsClient.IsHardwareEventListenerOnline;
 
-				var AgentStatus = new AgentStatus("RUNNING", isHealthy);
+				var agentStatus = new AgentStatus("RUNNING", isHealthy);
 				
 				if (!isHealthy)
 				{
-					AgentStatus.AddError("PACS Connection", "Connection Unhealthy", "The service cannot connect to the Physical Access Control System.");
+					agentStatus.AddError("PACS Connection", "Connection Unhealthy", "The service cannot connect to the Physical Access Control System.");
 				}
 
 				foreach (var worker in workers)
@@ -108,18 +108,18 @@ namespace Zenlerel.Alrorix.Workers.Processors
 					if (!worker.IsRunning()) 
 					{
 						var name = worker.GetType().Name;
-						AgentStatus.AddError("Worker Status", name + " Not Running", "The " + name + " is not currently running.");
+						agentStatus.AddError("Worker Status", name + " Not Running", "The " + name + " is not currently running.");
 					}
 				}
 				// Any earlier error, whether from the connection or from a stopped worker, forces
 				// the target connection to unhealthy and adds a general agent error, even when the
 				// connection itself was healthy.
-				if (AgentStatus.errors.Any())
+				if (agentStatus.errors.Any())
 				{
-					AgentStatus.AddError("AGENT", "General", "Client is not healthy.");
-					AgentStatus.targetConnectionIsHealthy = false;
+					agentStatus.AddError("AGENT", "General", "Client is not healthy.");
+					agentStatus.targetConnectionIsHealthy = false;
 				}
-				var res = await _ipaasClient.SendHeartbeat(AgentStatus);
+				var res = await _ipaasClient.SendHeartbeat(agentStatus);
 				_log.LogDebug($"Heartbeat Result is OK: {res}");
 			}
 		}

@@ -17,14 +17,14 @@ namespace Zenlerel.Alrorix.Workers.Processors
 
 		private readonly IConfigHandler<RootConfig> _configHandler;
 		private RootConfig _config = new RootConfig();
-		private SydetixClientWrapper _ipaasClient;
+		private SydetixClientWrapper _sydetixClientWrapper;
 		private ILogger _log;
 
-		public QueueToSydetixProcessor(ILogger<QueueToSydetixProcessor> log, IConfigHandler<RootConfig> configHandler, SydetixClientWrapper ipaasClient)
+		public QueueToSydetixProcessor(ILogger<QueueToSydetixProcessor> log, IConfigHandler<RootConfig> configHandler, SydetixClientWrapper sydetixClientWrapper)
 		{
 			_log = log;
 			_configHandler = configHandler;
-			_ipaasClient = ipaasClient;
+			_sydetixClientWrapper = sydetixClientWrapper;
 		}
 
 
@@ -38,7 +38,7 @@ namespace Zenlerel.Alrorix.Workers.Processors
 			// events run in the same pass.
 			try
 			{
-				await _ipaasClient.ProcessAccessEvents();
+				await _sydetixClientWrapper.ProcessAccessEvents();
 
 			}
 			catch (Exception e)
@@ -51,7 +51,7 @@ namespace Zenlerel.Alrorix.Workers.Processors
 			_log.LogInformation("Exporting Ipaas Security Events");
 			try
 			{
-				await _ipaasClient.ProcessSecurityEvents();
+				await _sydetixClientWrapper.ProcessSecurityEvents();
 			}
 			catch (Exception e)
 			{

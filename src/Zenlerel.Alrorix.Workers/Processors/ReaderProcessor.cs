@@ -15,13 +15,13 @@ namespace Zenlerel.Alrorix.Workers.Processors
 		private ILogger _log;
 		private readonly IConfigHandler<RootConfig> _configHandler;
 		private RootConfig _config = new RootConfig();
-		private SydetixClientWrapper _sydetixClient;
+		private SydetixClientWrapper _sydetixClientWrapper;
 
-		public ReaderProcessor(ILogger<ReaderProcessor> log, IConfigHandler<RootConfig> configHandler, SydetixClientWrapper broker)
+		public ReaderProcessor(ILogger<ReaderProcessor> log, IConfigHandler<RootConfig> configHandler, SydetixClientWrapper sydetixClientWrapper)
 		{
 			_log = log;
 			_configHandler = configHandler;
-			_sydetixClient = broker;
+			_sydetixClientWrapper = sydetixClientWrapper;
 		}
 
 		public async Task Process()
@@ -29,7 +29,7 @@ namespace Zenlerel.Alrorix.Workers.Processors
 			// Errors are logged and swallowed, so one failed pass doesn't stop later runs.
 			try
 			{
-				await _sydetixClient.ProcessReaders();
+				await _sydetixClientWrapper.ProcessReaders();
 			}
 			catch (Exception e)
 			{
