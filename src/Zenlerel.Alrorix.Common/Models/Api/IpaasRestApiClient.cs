@@ -16,6 +16,7 @@ using ZenlerelLib.PacsCmn;
 using Polly.Retry;
 using Zenlerel.Alrorix.Common.Configuration;
 using Zenlerel.Alrorix.Common.Configuration.Abstractions;
+using Zenlerel.Alrorix.Common.Constants;
 using Zenlerel.Policies;
 
 namespace Zenlerel.Alrorix.Common.Models.Api
@@ -105,7 +106,7 @@ namespace Zenlerel.Alrorix.Common.Models.Api
             if (_client == null)
                 await SetupFlurlClient();
 
-            var url = _baseUrl + "ipaas/v1/ingestion/safety/readers";
+            var url = _baseUrl + SydetixConstants.ReadersUri;
 
             string requestBody = JsonConvert.SerializeObject(message);
 
@@ -116,8 +117,8 @@ namespace Zenlerel.Alrorix.Common.Models.Api
                         .PostStringAsync(requestBody, completionOption: HttpCompletionOption.ResponseContentRead);
             _log.Debug($"Sending post request to [{url}]:\n{requestBody}");
 
-            var polly = await PolicyManager.GetDefaultAsyncFlurlPolicy(null).ExecuteAsync(req);
-            return polly.ResponseMessage.IsSuccessStatusCode;
+            var response = await PolicyManager.GetDefaultAsyncFlurlPolicy(null).ExecuteAsync(req);
+            return response.ResponseMessage.IsSuccessStatusCode;
         }
 
         /// <summary>
@@ -130,7 +131,7 @@ namespace Zenlerel.Alrorix.Common.Models.Api
             if (_client == null)
                 await SetupFlurlClient();
 
-            var url = _baseUrl + "ipaas/v1/ingestion/itsm/close";
+            var url = _baseUrl + SydetixConstants.CloseItsmUri;
 
             string requestBody = JsonConvert.SerializeObject(message);
 
@@ -140,8 +141,8 @@ namespace Zenlerel.Alrorix.Common.Models.Api
                         .PostStringAsync(requestBody, completionOption: HttpCompletionOption.ResponseContentRead);
             _log.Debug($"Sending post request to [{url}]:\n{requestBody}");
 
-            var polly = await PolicyManager.GetDefaultAsyncFlurlPolicy(null).ExecuteAsync(req);
-            return polly.ResponseMessage.IsSuccessStatusCode;
+            var response = await PolicyManager.GetDefaultAsyncFlurlPolicy(null).ExecuteAsync(req);
+            return response.ResponseMessage.IsSuccessStatusCode;
         }
 
         /// <summary>
@@ -154,7 +155,7 @@ namespace Zenlerel.Alrorix.Common.Models.Api
             if (_client == null)
                 await SetupFlurlClient();
 
-            var url = _baseUrl + "ipaas/v1/ingestion/itsm";
+            var url = _baseUrl + SydetixConstants.ItsmEventsUri;
 
             string requestBody = JsonConvert.SerializeObject(message);
 
@@ -164,8 +165,8 @@ namespace Zenlerel.Alrorix.Common.Models.Api
                         .PostStringAsync(requestBody, completionOption: HttpCompletionOption.ResponseContentRead);
             _log.Debug($"Sending post request to [{url}]:\n{requestBody}");
 
-            var polly = await PolicyManager.GetDefaultAsyncFlurlPolicy(null).ExecuteAsync(req);
-            return polly.ResponseMessage.IsSuccessStatusCode;
+            var response = await PolicyManager.GetDefaultAsyncFlurlPolicy(null).ExecuteAsync(req);
+            return response.ResponseMessage.IsSuccessStatusCode;
         }
 
         /// <summary>
@@ -178,7 +179,7 @@ namespace Zenlerel.Alrorix.Common.Models.Api
             if (_client == null)
                 await SetupFlurlClient();
 
-            var url = _baseUrl + "ipaas/v1/ingestion/safety";
+            var url = _baseUrl + SydetixConstants.AccessEventsUri;
 
             string requestBody = JsonConvert.SerializeObject(message);
 
@@ -188,8 +189,8 @@ namespace Zenlerel.Alrorix.Common.Models.Api
                         .PostStringAsync(requestBody, completionOption: HttpCompletionOption.ResponseContentRead);
             _log.Debug($"Sending post request to [{url}]:\n{requestBody}");
 
-            var polly = await PolicyManager.GetDefaultAsyncFlurlPolicy(null).ExecuteAsync(req);
-            return polly.ResponseMessage.IsSuccessStatusCode;
+            var response = await PolicyManager.GetDefaultAsyncFlurlPolicy(null).ExecuteAsync(req);
+            return response.ResponseMessage.IsSuccessStatusCode;
         }
 
         /// <summary>
@@ -202,7 +203,7 @@ namespace Zenlerel.Alrorix.Common.Models.Api
             if (_client == null)
                 await SetupFlurlClient();
 
-            var url = _baseUrl + "ipaas/v1/ingestion/safety/readersmapping";
+            var url = _baseUrl + SydetixConstants.DeleteReadersUri;
 
             string requestBody = JsonConvert.SerializeObject(message);
             // A sent content is disposed, so each attempt takes a new one.
@@ -214,8 +215,8 @@ namespace Zenlerel.Alrorix.Common.Models.Api
                         .SendAsync(HttpMethod.Delete, content(), default, HttpCompletionOption.ResponseContentRead);
             _log.Debug($"Sending delete request to [{url}]:\n{requestBody}");
 
-            var polly = await PolicyManager.GetDefaultAsyncFlurlPolicy(null).ExecuteAsync(req);
-            return polly.ResponseMessage.IsSuccessStatusCode;
+            var response = await PolicyManager.GetDefaultAsyncFlurlPolicy(null).ExecuteAsync(req);
+            return response.ResponseMessage.IsSuccessStatusCode;
         }
 
         /// <summary>
@@ -226,7 +227,7 @@ namespace Zenlerel.Alrorix.Common.Models.Api
             if (_client == null)
                 await SetupFlurlClient();
 
-            var url = _baseUrl + "ipaas/v1/agent/heartbeat";
+            var url = _baseUrl + SydetixConstants.HeartbeatUri;
 
             string requestBody = JsonConvert.SerializeObject(status);
 
@@ -236,8 +237,8 @@ namespace Zenlerel.Alrorix.Common.Models.Api
                         .PostStringAsync(requestBody, completionOption: HttpCompletionOption.ResponseContentRead);
             _log.Debug($"Sending post request to [{url}]:\n{requestBody}");
 
-            var polly = await PolicyManager.GetDefaultAsyncFlurlPolicy(null).ExecuteAsync(req);
-            return polly.ResponseMessage.IsSuccessStatusCode;
+            var response = await PolicyManager.GetDefaultAsyncFlurlPolicy(null).ExecuteAsync(req);
+            return response.ResponseMessage.IsSuccessStatusCode;
         }
 
         /// <summary>
@@ -250,13 +251,10 @@ namespace Zenlerel.Alrorix.Common.Models.Api
                 if (_client == null)
                     await SetupFlurlClient();
 
-                string url = $"{_baseUrl}ipaas/v1/agent/heartbeat";
-                var cts = new CancellationTokenSource();
-                var response = await _client.Request(url)
+                string url = _baseUrl + SydetixConstants.HeartbeatUri;
+                return await _client.Request(url)
                     .WithHeader("Authentication", _apiKey)
-                    .GetJsonAsync<ServerStatus>(cts.Token);
-
-                return response;
+                    .GetJsonAsync<ServerStatus>();
             }
             catch (FlurlHttpException ex)
             {
@@ -275,7 +273,7 @@ namespace Zenlerel.Alrorix.Common.Models.Api
                 if (_client == null)
                     await SetupFlurlClient();
 
-                var response = await _client.Request("v1/agent/configuration")
+                var response = await _client.Request(SydetixConstants.ConfigUri)
                     .WithHeader("Authentication", _apiKey)
                     .WithHeader("Content-Type", "application/json")
                     .GetAsync(cancellationToken);
