@@ -59,9 +59,7 @@ namespace Zenlerel.Alrorix.Common.Integrations
 				}
 				else
 				{
-					var config = JsonConvert.DeserializeObject<AgentConfig>(dbConfig.config);
-
-                    return config;
+					return JsonConvert.DeserializeObject<AgentConfig>(dbConfig.config);
 				}                
             }
             catch (Exception ex)
@@ -236,8 +234,7 @@ namespace Zenlerel.Alrorix.Common.Integrations
 		
 				// Except compares by reference here unless the event type overrides equality,
 				// which works because removeList holds the same instances.
-				accessEvents = accessEvents.Except(removeList).ToList();
-				return accessEvents;
+				return accessEvents.Except(removeList).ToList();
 			}
             catch (Exception ex)
             {
@@ -347,14 +344,12 @@ namespace Zenlerel.Alrorix.Common.Integrations
         {
             // Copies the event details and then overrides three keys. UniqueID is stable only when
             // SerialNumber exists, e.g. "SN1_dev9"; otherwise a new Guid is made on every call.
-            var updateDetails = new Dictionary<string, string>(e.details)
+            return new Dictionary<string, string>(e.details)
             {
                 ["Description"] = e.eventText,
                 ["iPaaSReaderID"] = e.deviceUid,
                 ["UniqueID"] = e.details.ContainsKey("SerialNumber") ? e.details["SerialNumber"] + "_" + e.deviceUid : Guid.NewGuid().ToString(),
             };
-
-            return updateDetails;
         }
 
         public async Task<List<AlrorixReader>> GetReaders(bool includeAll = false)

@@ -295,9 +295,7 @@ public class SqlServerDataCommand<T> : IDataCommand<T>
         {
             // Dapper.Contrib maps the type to its table by convention and returns the new row's
             // identity value.
-            int res = await connection.InsertAsync(instance);
-            
-            return res;
+            return await connection.InsertAsync(instance);
         }
     }
     
@@ -307,9 +305,7 @@ public class SqlServerDataCommand<T> : IDataCommand<T>
         {
             // Dapper.Contrib deletes by the instance's key property and returns false when no row
             // matched.
-            bool res = await connection.DeleteAsync(instance);
-
-            return res;
+            return await connection.DeleteAsync(instance);
         }
     }
 
@@ -319,9 +315,7 @@ public class SqlServerDataCommand<T> : IDataCommand<T>
         {
             // Returns false when no row with the instance's key exists; every non-key property is
             // written.
-            bool res = await connection.UpdateAsync(instance);
-
-            return res;
+            return await connection.UpdateAsync(instance);
         }
     }
 

@@ -287,8 +287,7 @@ namespace Zenlerel.Alrorix.Data.Sqlite.Data
         /// </summary>
         private async Task<List<SqliteTableInfo>> GetTablesInfo()
         {
-            var tableInfo = await this.QueryAsync<SqliteTableInfo>("SELECT name as Name FROM sqlite_master WHERE type = 'table' ORDER BY 1");
-            return tableInfo;
+            return await this.QueryAsync<SqliteTableInfo>("SELECT name as Name FROM sqlite_master WHERE type = 'table' ORDER BY 1");
         }
 
         /// <summary>
@@ -297,9 +296,7 @@ namespace Zenlerel.Alrorix.Data.Sqlite.Data
         /// </summary>
         public async Task<List<TInstance>> GetAsync<TInstance>(string sql, object? parameters = null)
         {
-            var accounts = await this.QueryAsync<TInstance>(sql, parameters);
-
-            return accounts;
+            return await this.QueryAsync<TInstance>(sql, parameters);
         }
     }
 }

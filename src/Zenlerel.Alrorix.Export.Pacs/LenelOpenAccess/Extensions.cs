@@ -26,15 +26,13 @@ public static class Extensions
     {
         // DeviceUid is "{PanelID}_{ReaderID}", e.g. panel 3 and reader 7 give "3_7"; it must match
         // the format the event mappers build so events can be joined to readers.
-        var reader = new AlrorixReader
+        return new AlrorixReader
         {
             Description = lnlReader.Name,
             DeviceUid = $"{lnlReader.PanelID}_{lnlReader.ReaderID}",
             ReaderId = lnlReader.ReaderID,
             PanelId = lnlReader.PanelID,
         };
-
-        return reader;
     }
     
     /// <summary>
