@@ -65,8 +65,8 @@ namespace Zenlerel.Alrorix.Export.Pacs.Ccure9000
         private List<ISubscriber<AlrorixHardwareEvent>> _hardwareEventSubscribers = new List<ISubscriber<AlrorixHardwareEvent>>();
         private List<ISubscriber<AlrorixAccessEvent>> _accessEventSubscribers = new List<ISubscriber<AlrorixAccessEvent>>();
 
-        public event global::Zenlerel.Alrorix.Export.Pacs.EventListeners.AccessEventHandler AccessEventReceived;
-        public event global::Zenlerel.Alrorix.Export.Pacs.EventListeners.HardwareEventHandler HardwareEventReceived;
+        public event AccessEventHandler AccessEventReceived;
+        public event HardwareEventHandler HardwareEventReceived;
 
         private bool _initialized = false;
         private CCureContext _ccure;

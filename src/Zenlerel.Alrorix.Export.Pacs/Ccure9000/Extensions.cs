@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Zenlerel.Alrorix.Common.Models;
+using Zenlerel.Alrorix.Common.Models.Database;
+using ZenlerelLib.CCure;
 
 namespace Zenlerel.Alrorix.Export.Pacs.Ccure9000
 {
@@ -13,9 +16,9 @@ namespace Zenlerel.Alrorix.Export.Pacs.Ccure9000
         /// Converts a historic badge event; cardholderId is accepted but not used, and
         /// CardholderUid comes from PersonnelGuid instead.
         /// </summary>
-        internal static Zenlerel.Alrorix.Common.Models.Database.AlrorixAccessEvent GetAlrorixAccessEvent(this ZenlerelLib.CCure.HistoricAccessEvent inEvent, string cardholderId = "")
+        internal static AlrorixAccessEvent GetAlrorixAccessEvent(this HistoricAccessEvent inEvent, string cardholderId = "")
         {
-            return new Zenlerel.Alrorix.Common.Models.Database.AlrorixAccessEvent()
+            return new AlrorixAccessEvent()
                    {
                        EventId = inEvent.GUID,
                        ArrivalTime = inEvent.UtcTime,
@@ -27,9 +30,9 @@ namespace Zenlerel.Alrorix.Export.Pacs.Ccure9000
                        PanelId = string.Empty,
                        Direction = inEvent.Direction switch
                                    {
-                                       ZenlerelLib.CCure.AccessDirection.Entry => Common.Models.AlrorixAccessDirection.Entry.ToString(),
-                                       ZenlerelLib.CCure.AccessDirection.Exit => Common.Models.AlrorixAccessDirection.Exit.ToString(),
-                                       _ => Common.Models.AlrorixAccessDirection.Unknown.ToString()
+                                       AccessDirection.Entry => AlrorixAccessDirection.Entry.ToString(),
+                                       AccessDirection.Exit => AlrorixAccessDirection.Exit.ToString(),
+                                       _ => AlrorixAccessDirection.Unknown.ToString()
                                    }
                    };
         }
@@ -39,9 +42,9 @@ namespace Zenlerel.Alrorix.Export.Pacs.Ccure9000
         /// Same mapping as the historic overload, except the id is taken from EventUId rather than
         /// GUID.
         /// </summary>
-        internal static Zenlerel.Alrorix.Common.Models.Database.AlrorixAccessEvent GetAlrorixAccessEvent(this ZenlerelLib.CCure.AccessEvent inEvent, string cardholderId = "")
+        internal static AlrorixAccessEvent GetAlrorixAccessEvent(this AccessEvent inEvent, string cardholderId = "")
         {
-            return new Zenlerel.Alrorix.Common.Models.Database.AlrorixAccessEvent()
+            return new AlrorixAccessEvent()
                    {
                        EventId = inEvent.EventUId,
                        ArrivalTime = inEvent.UtcTime,
@@ -53,17 +56,17 @@ namespace Zenlerel.Alrorix.Export.Pacs.Ccure9000
                        PanelId = string.Empty,
                        Direction = inEvent.Direction switch
                                    {
-                                       ZenlerelLib.CCure.AccessDirection.Entry => Common.Models.AlrorixAccessDirection.Entry.ToString(),
-                                       ZenlerelLib.CCure.AccessDirection.Exit => Common.Models.AlrorixAccessDirection.Exit.ToString(),
-                                       _ => Common.Models.AlrorixAccessDirection.Unknown.ToString()
+                                       AccessDirection.Entry => AlrorixAccessDirection.Entry.ToString(),
+                                       AccessDirection.Exit => AlrorixAccessDirection.Exit.ToString(),
+                                       _ => AlrorixAccessDirection.Unknown.ToString()
                                    }
                    };
         }
 
 
-        internal static List<Common.Models.Database.AlrorixHardwareEvent> GetAlrorixHardwareEventList(this List<ZenlerelLib.CCure.JournalEvent> inEvents)
+        internal static List<AlrorixHardwareEvent> GetAlrorixHardwareEventList(this List<JournalEvent> inEvents)
         {
-            List<Common.Models.Database.AlrorixHardwareEvent> eventOutput = new List<Common.Models.Database.AlrorixHardwareEvent>();
+            List<AlrorixHardwareEvent> eventOutput = new List<AlrorixHardwareEvent>();
 
             // Only journal entries whose Description equals "ObjectChangedState", compared
             // ignoring case, become hardware events; all others are dropped, so an input with none
@@ -81,9 +84,9 @@ namespace Zenlerel.Alrorix.Export.Pacs.Ccure9000
         /// Journal events carry no separate device id, so the same PrimaryObjectIdentity fills both
         /// DeviceUid and DeviceId, and communication status is left empty.
         /// </summary>
-        internal static Common.Models.Database.AlrorixHardwareEvent GetAlrorixHardwareEvent(this ZenlerelLib.CCure.JournalEvent inEvent)
+        internal static AlrorixHardwareEvent GetAlrorixHardwareEvent(this JournalEvent inEvent)
         {
-            Common.Models.Database.AlrorixHardwareEvent eventOutput = new ();
+            AlrorixHardwareEvent eventOutput = new ();
 
             eventOutput.DeviceUid = inEvent.PrimaryObjectIdentity;
             eventOutput.DeviceId = inEvent.PrimaryObjectIdentity; // $HARDCODED
@@ -114,9 +117,9 @@ namespace Zenlerel.Alrorix.Export.Pacs.Ccure9000
         /// two records with different ids; nothing here ties the export id back to the source
         /// event.
         /// </summary>
-        internal static Common.Models.Database.AlrorixHardwareEvent GetAlrorixHardwareEvent(this ZenlerelLib.CCure.StatusChangeEvent inEvent)
+        internal static AlrorixHardwareEvent GetAlrorixHardwareEvent(this StatusChangeEvent inEvent)
         {
-            Common.Models.Database.AlrorixHardwareEvent eventOutput = new();
+            AlrorixHardwareEvent eventOutput = new();
 
             eventOutput.DeviceUid = inEvent.DeviceUId;
             eventOutput.DeviceId = inEvent.DeviceId;
@@ -144,9 +147,9 @@ namespace Zenlerel.Alrorix.Export.Pacs.Ccure9000
         /// Produces one reader per door in input order; an empty door list gives an empty reader
         /// list.
         /// </summary>
-        internal static List<Common.Models.Database.AlrorixReader> GetAlrorixReaderList(this List<ZenlerelLib.CCure.Door> inDoors)
+        internal static List<AlrorixReader> GetAlrorixReaderList(this List<Door> inDoors)
         {
-            List<Common.Models.Database.AlrorixReader> eventOutput = new List<Common.Models.Database.AlrorixReader>();
+            List<AlrorixReader> eventOutput = new List<AlrorixReader>();
 
             foreach (var door in inDoors)
             {
@@ -161,9 +164,9 @@ namespace Zenlerel.Alrorix.Export.Pacs.Ccure9000
         /// A door becomes a reader keyed by its GUID, with its name as the description; panel and
         /// reader ids are left empty.
         /// </summary>
-        internal static Common.Models.Database.AlrorixReader GetAlrorixReader(this ZenlerelLib.CCure.Door inDoor)
+        internal static AlrorixReader GetAlrorixReader(this Door inDoor)
         {
-            return new Common.Models.Database.AlrorixReader()
+            return new AlrorixReader()
                    {
                        DeviceUid = inDoor.GUID,
                        Description = inDoor.Name,
