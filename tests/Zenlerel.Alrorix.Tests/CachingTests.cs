@@ -6,7 +6,7 @@ using ZenlerelLib.CCure;
 
 namespace Zenlerel.Alrorix.Tests;
 
-/// <summary>Job 4: PacsCacher over the CCure stand-in.</summary>
+/// <summary>PacsCacher over the CCure stand-in.</summary>
 public class CachingTests
 {
     private static Personnel Person(string guid, string text1, DateTime modified) =>

@@ -4,7 +4,7 @@ using Zenlerel.Alrorix.Common.Models.Database;
 
 namespace Zenlerel.Alrorix.Tests;
 
-/// <summary>Job 2: the SQLite store.</summary>
+/// <summary>The SQLite store.</summary>
 public class DataStoreTests
 {
     [Fact]

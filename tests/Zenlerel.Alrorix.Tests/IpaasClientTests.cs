@@ -6,7 +6,7 @@ using Zenlerel.Alrorix.Common.Models.IPaas;
 
 namespace Zenlerel.Alrorix.Tests;
 
-/// <summary>Job 13 and the calls the other jobs rest on: IpaasRestApiClient against the iPaaS stand-in.</summary>
+/// <summary>IpaasRestApiClient against the iPaaS stand-in.</summary>
 public class IpaasClientTests
 {
     [Fact]

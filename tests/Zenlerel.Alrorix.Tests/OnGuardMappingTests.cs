@@ -4,7 +4,7 @@ using ZenlerelLib.LnlOpenAccess;
 
 namespace Zenlerel.Alrorix.Tests;
 
-/// <summary>Job 16: the OnGuard mappers.</summary>
+/// <summary>The OnGuard mappers.</summary>
 public class OnGuardMappingTests
 {
     [Fact]

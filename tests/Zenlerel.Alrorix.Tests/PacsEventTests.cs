@@ -10,7 +10,7 @@ using ZenlerelLib.PublishSubscribe;
 
 namespace Zenlerel.Alrorix.Tests;
 
-/// <summary>Jobs 5 to 8: the CCure client's live and historic events and its connection.</summary>
+/// <summary>The CCure client's live and historic events and its connection.</summary>
 public class PacsEventTests
 {
     private static AccessEvent Access(string id, bool granted, string door = "door-1", object cardNumber = null) => new()

@@ -3,7 +3,7 @@ using Zenlerel.Alrorix.Common.Tasks;
 
 namespace Zenlerel.Alrorix.Tests;
 
-/// <summary>Job 15: RecurringTask.</summary>
+/// <summary>RecurringTask.</summary>
 public class RecurringTaskTests
 {
     [Fact]

@@ -6,7 +6,7 @@ using ZenlerelLib.Workers;
 
 namespace Zenlerel.Alrorix.Tests;
 
-/// <summary>Job 1: the start, as Program.Main runs it, against the stand-ins.</summary>
+/// <summary>The start, as Program.Main runs it, against the stand-ins.</summary>
 public class StartTests
 {
     [Fact]

@@ -14,7 +14,7 @@ using ZenlerelLib.CCure;
 
 namespace Zenlerel.Alrorix.Tests;
 
-/// <summary>Jobs 9 to 12 and 14: the processors and workers as Program registers them.</summary>
+/// <summary>The processors and workers as Program registers them.</summary>
 public class WorkerTests
 {
     private static AlrorixAccessEvent Access(string id, string cardholder) => new()
